@@ -283,11 +283,11 @@ namespace Steamworks {
 	}
 
 	public static class SteamFriends {
+		static Dictionary<string, string> richPresence = new Dictionary<string, string>();
+
 		/// <summary>
 		/// Keeps the pair and prints it, so a run shows what friends would see.
 		/// </summary>
-		static Dictionary<string, string> richPresence = new Dictionary<string, string>();
-
 		public static bool SetRichPresence(string key, string value) {
 			richPresence[key] = value;
 			Console.WriteLine("Steam rich presence: " + key + " = " + value);
