@@ -196,9 +196,14 @@ public class CW3SteamAchievements : MonoBehaviour {
         public int val;
         /// <summary>
         /// Left false by the constructor; set by SetStat and AddToStat, and cleared only when the
-        /// value is pushed.
+        /// value is pushed or dropped by Reset.
         /// </summary>
         public bool dirty;
+        /// <summary>
+        /// Set by SetStat, so a value queued before stats are received replaces Steam's value
+        /// instead of being added to it.
+        /// </summary>
+        public bool replaced;
         public SteamStat(string name, int val) {
             this.name = name;
             this.val = val;
@@ -209,7 +214,7 @@ public class CW3SteamAchievements : MonoBehaviour {
 	/// <summary>
 	/// Pending unlock requests, filled with false for every enum value in Awake. Because of that,
 	/// the lookup in FixedUpdate always finds a key. An entry stays true after its unlock is sent,
-	/// but the achieved check keeps it from being sent twice.
+	/// until Reset, but the achieved check keeps it from being sent twice.
 	/// </summary>
 	Dictionary<Achievement, bool>	unlockFlags = new Dictionary<Achievement, bool>();
 	
@@ -228,6 +233,11 @@ public class CW3SteamAchievements : MonoBehaviour {
 	/// so the store is retried on the next FixedUpdate.
 	/// </summary>
 	private bool            shouldStoreStats = false;
+
+	// Our result handlers
+	private Callback<UserStatsReceived_t>		userStatsReceived;
+	private Callback<UserStatsStored_t>		userStatsStored;
+	private Callback<UserAchievementStored_t>	achievementStored;
 
 	// Our actual achievements
 	private SteamAchievement[] achievements = {
@@ -450,6 +460,7 @@ public class CW3SteamAchievements : MonoBehaviour {
             // store sends 7 whatever the value was before.
             statsToApply[stat].val = amt;
             statsToApply[stat].dirty = true;
+            statsToApply[stat].replaced = true;
             shouldStoreStats = true;
         }
         else {
@@ -552,10 +563,14 @@ public class CW3SteamAchievements : MonoBehaviour {
 		// value so it ignores other games.
 		gameID = new CGameID (SteamUtils.GetAppID ());
 
-		// Registers the three result handlers, which run when Steam dispatches callbacks.
-		new Callback<UserStatsReceived_t> (OnUserStatsReceived);
-        new Callback<UserStatsStored_t>(OnUserStatsStored);
-        new Callback<UserAchievementStored_t>(OnAchievementStored);
+		// Registers the three result handlers, which run when Steam dispatches callbacks. They are
+		// kept in fields, since Steam drops a handler whose Callback is garbage collected, and made
+		// once, so enabling the component again does not register them twice.
+		if (userStatsReceived == null) {
+			userStatsReceived = new Callback<UserStatsReceived_t> (OnUserStatsReceived);
+			userStatsStored = new Callback<UserStatsStored_t>(OnUserStatsStored);
+			achievementStored = new Callback<UserAchievementStored_t>(OnAchievementStored);
+		}
 	}
 
     /// <summary>
@@ -640,6 +655,8 @@ public class CW3SteamAchievements : MonoBehaviour {
 	void OnUserStatsReceived(UserStatsReceived_t pCallback) {
 		if ((ulong)gameID == pCallback.m_nGameID) {
 			if (pCallback.m_eResult == EResult.k_EResultOK) {
+                // True only for the reload after a rejected store.
+                bool reloading = statsLoaded;
                 // Set before the loops, so FixedUpdate may begin sending unlocks and stores from
                 // its next step onward.
                 statsLoaded = true;
@@ -654,8 +671,14 @@ public class CW3SteamAchievements : MonoBehaviour {
 		        }
                 foreach (KeyValuePair<string, SteamStat> kvp in stats) {
                     // Writes Steam's value into each shared SteamStat, which is also the object
-                    // statsToApply holds.
+                    // statsToApply holds. A change still queued is kept: on a reload, or after
+                    // SetStat, as it is; adds made on the 0 seed before the first answer, on top
+                    // of Steam's value.
+                    int pending = kvp.Value.val;
                     SteamUserStats.GetStat(kvp.Value.name, out kvp.Value.val);
+                    if (kvp.Value.dirty) {
+                        kvp.Value.val = reloading || kvp.Value.replaced ? pending : kvp.Value.val + pending;
+                    }
                 }
                 // dumps out data at startup after loading from Steam
                 DumpAchievementsAndStats();
@@ -735,6 +758,14 @@ public class CW3SteamAchievements : MonoBehaviour {
         // then reloads.
         Debug.Log("*********** RESET ALL STATS AND ACHIEVEMENTS!!!! ***************************");
         SteamUserStats.ResetAllStats(true);
+        // Drops the unlocks and stat changes queued before the reset, so the reload does not
+        // send them again.
+        foreach (Achievement a in Enum.GetValues(typeof(Achievement))) {
+            unlockFlags[a] = false;
+        }
+        foreach (SteamStat stat in stats.Values) {
+            stat.dirty = false;
+        }
         // Clearing this pauses unlock sending and stat storing in FixedUpdate until the reload
         // callback sets it again and refreshes the local achieved flags.
         statsLoaded = false;

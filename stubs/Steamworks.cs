@@ -54,13 +54,19 @@ namespace Steamworks {
 	}
 
 	/// <summary>
-	/// Registers a handler for Steam's results of type T, for the rest of the Steam session.
+	/// Registers a handler for Steam's results of type T. As with Steam, the handler runs only while
+	/// this object is still referenced: once it is garbage collected, its results are dropped.
 	/// </summary>
 	public class Callback<T> {
+		Action<T> handler;
+
 		public Callback(Action<T> handler) {
+			this.handler = handler;
+			WeakReference<Callback<T>> self = new WeakReference<Callback<T>>(this);
 			SteamAPI.handlers.Add(result => {
-				if (result is T) {
-					handler((T)result);
+				Callback<T> callback;
+				if (result is T && self.TryGetTarget(out callback)) {
+					callback.handler((T)result);
 				}
 			});
 		}

@@ -71,29 +71,38 @@ public class CW3SteamAchievementsTests : IDisposable {
 
 	[Fact]
 	public void UnlockAchievementIsSentOnceAfterLoad() {
-		Start(0).UnlockAchievement(CW3SteamAchievements.Achievement.ACH_1);
+		CW3SteamAchievements component = Start(0);
+		// As Unity does when the component is enabled again.
+		typeof(CW3SteamAchievements).GetMethod("OnEnable", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(component, null);
+		component.UnlockAchievement(CW3SteamAchievements.Achievement.ACH_1);
 		GameObject.PlayFrames(3);
 		Assert.Contains("achievement\tACH_1\t1\tSecond\tSecond desc", Stored());
-		Assert.Contains("Achievement 'ACH_1' unlocked!", log.ToString());
+		Assert.Equal(2, log.ToString().Split("Achievement 'ACH_1' unlocked!").Length);
 		Assert.Equal(2, log.ToString().Split("UnlockAchievementAtSteam: ACH_1").Length);
 	}
 
 	[Fact]
 	public void SetStatReplacesTheValueOnTheNextStep() {
-		CW3SteamAchievements component = Start(1);
+		CW3SteamAchievements component = Start(0);
+		component.SetStat("STAT_BUILTRELAYS", 4);
+		GameObject.PlayFrames(1);
 		component.SetStat("STAT_AOO", 9);
 		Assert.Contains("stat\tSTAT_AOO\t5", Stored());
 		GameObject.PlayFrames(1);
 		Assert.Contains("stat\tSTAT_AOO\t9", Stored());
+		Assert.Contains("stat\tSTAT_BUILTRELAYS\t4\t10", Stored());
 	}
 
 	[Fact]
 	public void AddToStatReturnsTheTotalWithPendingAdds() {
-		CW3SteamAchievements component = Start(1);
+		CW3SteamAchievements component = Start(0);
+		component.AddToStat("STAT_BUILTRELAYS");
+		GameObject.PlayFrames(1);
 		Assert.Equal(6, component.AddToStat("STAT_AOO"));
 		Assert.Equal(9, component.AddToStat("STAT_AOO", 3));
 		GameObject.PlayFrames(1);
 		Assert.Contains("stat\tSTAT_AOO\t9", Stored());
+		Assert.Contains("stat\tSTAT_BUILTRELAYS\t3\t10", Stored());
 	}
 
 	[Fact]
@@ -107,6 +116,8 @@ public class CW3SteamAchievementsTests : IDisposable {
 	[Fact]
 	public void AchievementProgressIsShownAfterLoad() {
 		CW3SteamAchievements component = Start(1);
+		GC.Collect();
+		GC.WaitForPendingFinalizers();
 		component.SetAchievementProgress(CW3SteamAchievements.Achievement.ACH_1, 3, 10);
 		GameObject.PlayFrames(1);
 		Assert.Contains("Achievement 'ACH_1' progress callback, (3,10)", log.ToString());
