@@ -289,13 +289,10 @@ namespace Steamworks {
 	}
 
 	public static class SteamFriends {
-		static Dictionary<string, string> richPresence = new Dictionary<string, string>();
-
 		/// <summary>
-		/// Keeps the pair and prints it, so a run shows what friends would see.
+		/// Prints the pair, so a run shows what friends would see.
 		/// </summary>
 		public static bool SetRichPresence(string key, string value) {
-			richPresence[key] = value;
 			Console.WriteLine("Steam rich presence: " + key + " = " + value);
 			return true;
 		}
