@@ -624,7 +624,7 @@ public class CW3SteamAchievements : MonoBehaviour {
 		achievement.achieved = true;
 		achievement.icon = 0;
 
-        bool ret = SteamUserStats.SetAchievement(achievement.achievementID.ToString());
+        SteamUserStats.SetAchievement(achievement.achievementID.ToString());
 
         shouldStoreStats = true;
 	}
@@ -706,7 +706,7 @@ public class CW3SteamAchievements : MonoBehaviour {
         dump+="--STATS------------------------------------------------------------------------\r\n";
         if (stats != null) {
             foreach (KeyValuePair<string, SteamStat> kvp in stats) {
-                dump += "[" + kvp.Key.ToString() + "] = " + kvp.Value.val.ToString() + "\r\n";
+                dump += "[" + kvp.Key + "] = " + kvp.Value.val.ToString() + "\r\n";
             }
         }
         dump+="-------------------------------------------------------------------------------\r\n";
