@@ -152,7 +152,7 @@ namespace Steamworks {
 				}
 				else if (f[0] == "stat") {
 					int val = int.Parse(f[2]);
-					stats[f[1]] = new Stat { val = val, stored = val, max = f.Length > 3 ? int.Parse(f[3]) : (int?)null };
+					stats[f[1]] = new Stat { val = val, stored = val, max = f.Length > 3 ? int.Parse(f[3]) : null };
 				}
 			}
 			return true;
