@@ -1,5 +1,5 @@
 /*
- * One test for each job in JOBS.md, then the branches and error paths they rest on. Each test
+ * One test for each thing the component offers, then the branches and error paths they rest on. Each test
  * starts the program as the host does: the engine stand-in creates SteamManager, then the
  * component, and plays frames; the Steam stand-in answers from a data file written here.
  */
